@@ -54,6 +54,8 @@ namespace WelneRex
         {
           Estado = Estados.SinVincular;
           despertar.WaitOne(5000);
+          // /vincular run as another process leaves the token only in agente.ini.
+          Config.Cargar();
           continue;
         }
         try
