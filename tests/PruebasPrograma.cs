@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using Xunit;
 
 namespace WelneRex.Pruebas
@@ -8,10 +9,12 @@ namespace WelneRex.Pruebas
   // PritaRo.exe run with Mono as a user starts it, with HOME in a temporary folder.
   public class PruebasPrograma
   {
-    static bool Responde(int puerto)
+    // Only a connection: under Mono, /estado while the tray starts lists the printers on two
+    // threads at once, which Mono's printer list does not bear.
+    static bool Escucha(int puerto)
     {
-      try { return Entorno.Http(puerto, "GET", "/estado").StartsWith("HTTP/1.1 200"); }
-      catch (Exception) { return false; }
+      try { new TcpClient("127.0.0.1", puerto).Close(); return true; }
+      catch (SocketException) { return false; }
     }
 
     [Fact]
@@ -30,7 +33,7 @@ namespace WelneRex.Pruebas
       {
         // The downloaded copy installs itself and starts the installed one, which opens the port.
         Entorno.Mono(descarga, "", casa);
-        Entorno.Esperar(() => Responde(puerto));
+        Entorno.Esperar(() => Escucha(puerto));
         string valores = Path.Combine(run, "values.xml");
         Assert.Contains("WelneRexImpresora", File.ReadAllText(valores));
         Assert.Contains("PritaRo.exe&quot; /autoarranque", File.ReadAllText(valores));
