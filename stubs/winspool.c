@@ -1,19 +1,13 @@
 /*
  * Stand-in for Windows' winspool.drv, built as libwinspool.drv.so (the name Mono looks for).
  * It holds only the seven functions that Impresion.cs declares and hands each document to CUPS
- * as a raw job on the named queue. Strings arrive as UTF-16; a failure sets errno, which Mono
+ * as a raw job on the named queue; a printer handle is the queue's name. Strings arrive as UTF-16; a failure sets errno, which Mono
  * returns from Marshal.GetLastWin32Error.
  */
 #include <cups/cups.h>
 #include <errno.h>
 #include <stdint.h>
 #include <stdlib.h>
-
-typedef struct
-{
-  char *cola;
-  int trabajo;
-} Impresora;
 
 typedef struct
 {
@@ -42,7 +36,7 @@ static char *utf8(const uint16_t *s)
   return r;
 }
 
-int OpenPrinter(const uint16_t *nombre, Impresora **h, void *pd)
+int OpenPrinter(const uint16_t *nombre, char **h, void *pd)
 {
   char *cola = utf8(nombre);
   cups_dest_t *destino = cupsGetNamedDest(CUPS_HTTP_DEFAULT, cola, NULL);
@@ -53,35 +47,33 @@ int OpenPrinter(const uint16_t *nombre, Impresora **h, void *pd)
     return 0;
   }
   cupsFreeDests(1, destino);
-  *h = calloc(1, sizeof(Impresora));
-  (*h)->cola = cola;
+  *h = cola;
   return 1;
 }
 
-int ClosePrinter(Impresora *h)
+int ClosePrinter(char *cola)
 {
-  free(h->cola);
-  free(h);
+  free(cola);
   return 1;
 }
 
-int StartDocPrinter(Impresora *h, int nivel, const DOCINFO *di)
+int StartDocPrinter(char *cola, int nivel, const DOCINFO *di)
 {
   char *documento = utf8(di->pDocName);
-  h->trabajo = cupsCreateJob(CUPS_HTTP_DEFAULT, h->cola, documento, 0, NULL);
-  if (h->trabajo > 0 &&
-      cupsStartDocument(CUPS_HTTP_DEFAULT, h->cola, h->trabajo, documento, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE)
-    h->trabajo = 0;
+  int trabajo = cupsCreateJob(CUPS_HTTP_DEFAULT, cola, documento, 0, NULL);
+  if (trabajo > 0 &&
+      cupsStartDocument(CUPS_HTTP_DEFAULT, cola, trabajo, documento, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE)
+    trabajo = 0;
   free(documento);
-  if (h->trabajo == 0) errno = cupsLastError();
-  return h->trabajo;
+  if (trabajo == 0) errno = cupsLastError();
+  return trabajo;
 }
 
-int StartPagePrinter(Impresora *h) { return 1; }
+int StartPagePrinter(char *cola) { return 1; }
 
-int EndPagePrinter(Impresora *h) { return 1; }
+int EndPagePrinter(char *cola) { return 1; }
 
-int WritePrinter(Impresora *h, const void *datos, int largo, int *escritos)
+int WritePrinter(char *cola, const void *datos, int largo, int *escritos)
 {
   *escritos = 0;
   if (cupsWriteRequestData(CUPS_HTTP_DEFAULT, datos, largo) != HTTP_STATUS_CONTINUE)
@@ -93,7 +85,7 @@ int WritePrinter(Impresora *h, const void *datos, int largo, int *escritos)
   return 1;
 }
 
-int EndDocPrinter(Impresora *h)
+int EndDocPrinter(char *cola)
 {
-  return cupsFinishDocument(CUPS_HTTP_DEFAULT, h->cola) == IPP_STATUS_OK;
+  return cupsFinishDocument(CUPS_HTTP_DEFAULT, cola) == IPP_STATUS_OK;
 }
