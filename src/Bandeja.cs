@@ -307,13 +307,19 @@ namespace WelneRex
                 g.Clear(Color.Transparent);
                 // Drawn inside the 16x16 image: a 14x14 blue square at offset 1, leaving a
                 // one-pixel transparent border.
-                g.FillRectangle(new SolidBrush(Color.FromArgb(0, 102, 204)), 1, 1, 14, 14);
+                using (var pincel = new SolidBrush(Color.FromArgb(0, 102, 204)))
+                {
+                    g.FillRectangle(pincel, 1, 1, 14, 14);
+                }
                 g.FillRectangle(Brushes.White, 4, 3, 8, 10);
                 // Lines at y = 5, 7, 9 and 11 imitate four rows of text on the white sheet, which
                 // covers y 3 to 12.
-                for (int y = 5; y <= 11; y += 2)
+                using (var lapiz = new Pen(Color.FromArgb(0, 102, 204)))
                 {
-                    g.DrawLine(new Pen(Color.FromArgb(0, 102, 204)), 5, y, 10, y);
+                    for (int y = 5; y <= 11; y += 2)
+                    {
+                        g.DrawLine(lapiz, 5, y, 10, y);
+                    }
                 }
                 // GetHicon creates a new handle that is independent of the bitmap, so disposing
                 // the bitmap afterwards leaves the icon usable.
