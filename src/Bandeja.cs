@@ -28,7 +28,7 @@ namespace WelneRex
             this.cola = cola;
 
             var menu = new ContextMenuStrip();
-            var encabezado = new ToolStripMenuItem("Agente de impresión WelneRex 1.3.0") { Enabled = false };
+            var encabezado = new ToolStripMenuItem("Agente de impresión WelneRex " + Programa.Version) { Enabled = false };
 
             menuImpresora = new ToolStripMenuItem("Impresora");
             menuCortar = new ToolStripMenuItem("Cortar papel al final (modo directo)") { CheckOnClick = true, Checked = Config.Cortar };

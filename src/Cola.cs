@@ -150,7 +150,7 @@ namespace WelneRex
       try
       {
         respuesta = Pedir("POST", "agenteImpresion/vincular", js.Serialize(new Dictionary<string, object> {
-          { "codigo", codigo }, { "equipo", Environment.MachineName }, { "version", "1.3.0" },
+          { "codigo", codigo }, { "equipo", Environment.MachineName }, { "version", Programa.Version },
           { "impresora", Impresion.Elegir(null) }
         }), false);
       }
@@ -188,14 +188,14 @@ namespace WelneRex
       req.Method = metodo;
       req.Timeout = 15000;
       req.ReadWriteTimeout = 15000;
-      req.UserAgent = "AgenteImpresionWelneRex/1.3.0";
+      req.UserAgent = "AgenteImpresionWelneRex/" + Programa.Version;
       req.Accept = "application/json";
       // Linking is done without a token, since none exists until the server returns one.
       if (conToken)
       {
         req.Headers["X-Agente-Token"] = Config.Token;
         req.Headers["X-Agente-Equipo"] = Environment.MachineName;
-        req.Headers["X-Agente-Version"] = "1.3.0";
+        req.Headers["X-Agente-Version"] = Programa.Version;
         req.Headers["X-Agente-Impresora"] = Impresion.Elegir(null);
       }
       if (cuerpo != null)

@@ -29,7 +29,7 @@ namespace WelneRex
       activo = true;
       hilo = new Thread(Bucle) { IsBackground = true, Name = "servidor" };
       hilo.Start();
-      Registro.Escribir("Agente 1.3.0 escuchando en 127.0.0.1:" + Config.Puerto);
+      Registro.Escribir("Agente " + Programa.Version + " escuchando en 127.0.0.1:" + Config.Puerto);
     }
 
     public void Detener()
@@ -257,7 +257,7 @@ namespace WelneRex
       return js.Serialize(new Dictionary<string, object> {
         { "ok", true },
         { "agente", "Agente de impresión WelneRex" },
-        { "version", "1.3.0" },
+        { "version", Programa.Version },
         { "equipo", Environment.MachineName },
         { "impresora", Impresion.Elegir(null) },
         { "impresoras", Impresion.Instaladas() },
@@ -273,7 +273,7 @@ namespace WelneRex
       h.Append("<style>body{font-family:Segoe UI,Arial;margin:24px;color:#222}code{background:#eee;padding:2px 4px}</style></head><body>");
       // The machine and printer names go through HtmlEncode, so a name containing markup shows as
       // plain text.
-      h.Append("<h2>" + WebUtility.HtmlEncode("Agente de impresión WelneRex") + " 1.3.0</h2>");
+      h.Append("<h2>" + WebUtility.HtmlEncode("Agente de impresión WelneRex") + " " + Programa.Version + "</h2>");
       h.Append("<p>Funcionando en este equipo (<b>" + WebUtility.HtmlEncode(Environment.MachineName) + "</b>).</p>");
       h.Append("<p>Impresora: <b>" + WebUtility.HtmlEncode(Impresion.Elegir(null)) + "</b></p>");
       h.Append("<p>Tickets impresos desde que se abrió: " + Impresos + "</p>");
