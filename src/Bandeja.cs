@@ -28,7 +28,7 @@ namespace WelneRex
             this.cola = cola;
 
             var menu = new ContextMenuStrip();
-            var encabezado = new ToolStripMenuItem("Agente de impresión WelneRex " + Programa.Version) { Enabled = false };
+            var encabezado = new ToolStripMenuItem(Programa.Nombre + " " + Programa.Version) { Enabled = false };
 
             menuImpresora = new ToolStripMenuItem("Impresora");
             menuCortar = new ToolStripMenuItem("Cortar papel al final (modo directo)") { CheckOnClick = true, Checked = Config.Cortar };
@@ -76,7 +76,7 @@ namespace WelneRex
             icono = new NotifyIcon
             {
                 Icon = CrearIcono(),
-                Text = "Agente de impresión WelneRex",
+                Text = Programa.Nombre,
                 ContextMenuStrip = menu,
                 Visible = true
             };
@@ -138,11 +138,11 @@ namespace WelneRex
                         "Listo. Este equipo imprime los tickets del punto de impresión \"" + punto + "\".\n\n" +
                         "Impresora: " + Impresion.Elegir(null) + "\n" +
                         "(se cambia en Impresora, en este mismo menú).",
-                        "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(e.Message, "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(e.Message, Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
         }
@@ -152,7 +152,7 @@ namespace WelneRex
             if (MessageBox.Show(
                     "Este equipo dejará de imprimir los tickets del punto \"" + Config.Punto + "\".\n" +
                     "¿Continuar?",
-                    "Agente de impresión WelneRex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                    Programa.Nombre, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
             }
@@ -182,7 +182,7 @@ namespace WelneRex
                 }
                 else if (Config.CarpetaPdf.Length > 0 &&
                          MessageBox.Show("¿Dejar de guardar automáticamente en " + Config.CarpetaPdf + "?",
-                             "Agente de impresión WelneRex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                             Programa.Nombre, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     Config.CarpetaPdf = "";
                 }
@@ -264,7 +264,7 @@ namespace WelneRex
             catch (Exception e)
             {
                 Registro.Escribir("Error en la prueba: " + e.Message);
-                MessageBox.Show(e.Message, "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e.Message, Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -285,7 +285,7 @@ namespace WelneRex
         {
             if (MessageBox.Show(
                     "Si cierra el agente, los tickets no se imprimirán hasta que lo vuelva a abrir.\n¿Cerrar?",
-                    "Agente de impresión WelneRex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                    Programa.Nombre, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
             }

@@ -235,7 +235,7 @@ namespace WelneRex
         public static void Guardar()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("# Agente de impresión WelneRex " + Programa.Version);
+            sb.AppendLine("# " + Programa.Nombre + " " + Programa.Version);
             sb.AppendLine("# impresora vacía = la predeterminada de Windows. Se puede elegir desde el icono junto al reloj.");
             sb.AppendLine("impresora=" + Impresora);
             sb.AppendLine("puerto=" + Puerto);
@@ -353,13 +353,13 @@ namespace WelneRex
             catch (IOException)
             {
                 MessageBox.Show("El agente ya está abierto y no se puede actualizar.\n\nCiérrelo (clic derecho en el icono junto al reloj → Salir) y vuelva a abrir este archivo.",
-                    "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             catch (Exception e)
             {
                 MessageBox.Show("No se pudo instalar: " + e.Message,
-                    "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
@@ -375,7 +375,7 @@ namespace WelneRex
             // check and takes the normal start path.
             Process.Start(destino);
             MessageBox.Show("Agente de impresión instalado.\n\nQuedó junto al reloj de Windows y se abrirá solo al encender el equipo.\nClic derecho en el icono para elegir la impresora o imprimir una prueba.\n\nYa puede borrar este archivo descargado.",
-                "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         public static bool ArranqueAutomatico()
@@ -396,7 +396,7 @@ namespace WelneRex
                     clave.DeleteValue(ValorRun);
             }
             MessageBox.Show("Se quitó el arranque automático. Cierre el agente desde el icono junto al reloj (Salir)\ny borre la carpeta:\n" + CarpetaInstalacion(),
-                "Agente de impresión WelneRex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Programa.Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 

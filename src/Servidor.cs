@@ -256,7 +256,7 @@ namespace WelneRex
       JavaScriptSerializer js = new JavaScriptSerializer();
       return js.Serialize(new Dictionary<string, object> {
         { "ok", true },
-        { "agente", "Agente de impresión WelneRex" },
+        { "agente", Programa.Nombre },
         { "version", Programa.Version },
         { "equipo", Environment.MachineName },
         { "impresora", Impresion.Elegir(null) },
@@ -273,7 +273,7 @@ namespace WelneRex
       h.Append("<style>body{font-family:Segoe UI,Arial;margin:24px;color:#222}code{background:#eee;padding:2px 4px}</style></head><body>");
       // The machine and printer names go through HtmlEncode, so a name containing markup shows as
       // plain text.
-      h.Append("<h2>" + WebUtility.HtmlEncode("Agente de impresión WelneRex") + " " + Programa.Version + "</h2>");
+      h.Append("<h2>" + WebUtility.HtmlEncode(Programa.Nombre) + " " + Programa.Version + "</h2>");
       h.Append("<p>Funcionando en este equipo (<b>" + WebUtility.HtmlEncode(Environment.MachineName) + "</b>).</p>");
       h.Append("<p>Impresora: <b>" + WebUtility.HtmlEncode(Impresion.Elegir(null)) + "</b></p>");
       h.Append("<p>Tickets impresos desde que se abrió: " + Impresos + "</p>");
