@@ -87,10 +87,10 @@ namespace WelneRex
                 : NombreMutex;
             // Only the first process gets a freshly owned mutex. Later ones close theirs and
             // return without touching the port.
-            bool aisladoAhora;
-            using (Mutex mutex = new Mutex(true, nombreMutex, out aisladoAhora))
+            bool primeraInstancia;
+            using (Mutex mutex = new Mutex(true, nombreMutex, out primeraInstancia))
             {
-                if (!aisladoAhora)
+                if (!primeraInstancia)
                 {
                     // A second start at logon stays quiet, and a second start by hand shows a
                     // message.
