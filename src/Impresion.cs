@@ -10,6 +10,10 @@ using System.Threading;
 
 namespace WelneRex
 {
+    // ---------------------------------------------------------------------
+    // Impresión: auto elige directo (ESC/POS por RAW) o Windows (GDI, para
+    // impresoras-PDF, OneNote, XPS y cualquier impresora gráfica)
+    // ---------------------------------------------------------------------
     internal static class Impresion
     {
         [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -453,9 +453,4 @@ namespace WelneRex
 
         public static readonly Formato Normal = new Formato();
     }
-
-    // ---------------------------------------------------------------------
-    // Impresión: auto elige directo (ESC/POS por RAW) o Windows (GDI, para
-    // impresoras-PDF, OneNote, XPS y cualquier impresora gráfica)
-    // ---------------------------------------------------------------------
 }
